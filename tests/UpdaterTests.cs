@@ -14,16 +14,16 @@ public class UpdaterTests : IDisposable
         Directory.Delete(root, true);
     }
 
-    private static Process Start(string file, string arguments, string directory)
+    private static Process Start(string file, string directory, params string[] arguments)
     {
         ProcessStartInfo info = new ProcessStartInfo(file, arguments);
         info.WorkingDirectory = directory;
         return Process.Start(info);
     }
 
-    private static void RunUpdater(string arguments)
+    private static void RunUpdater(params string[] arguments)
     {
-        Process updater = Start(Path.Combine(AppContext.BaseDirectory, "ETSOMP-Updater"), arguments, AppContext.BaseDirectory);
+        Process updater = Start(Path.Combine(AppContext.BaseDirectory, "ETSOMP-Updater"), AppContext.BaseDirectory, arguments);
         Assert.True(updater.WaitForExit(60000));
     }
 
@@ -59,9 +59,9 @@ public class UpdaterTests : IDisposable
         string target = MakeTarget();
         File.WriteAllText(Path.Combine(target, "data", "file.txt"), "old");
         string package = MakePackage("data/file.txt", "ETSOMP-Updater.exe", "ETSOMP-launcher.exe");
-        Process launcher = Start("sleep", "2", root);
+        Process launcher = Start("sleep", root, "2");
 
-        RunUpdater("\"" + package + "\" \"" + target + "\" " + launcher.Id);
+        RunUpdater(package, target, launcher.Id.ToString());
 
         Assert.True(launcher.HasExited);
         Assert.Equal("new", File.ReadAllText(Path.Combine(target, "data", "file.txt")));
@@ -79,12 +79,12 @@ public class UpdaterTests : IDisposable
         string target = MakeTarget();
         string package = MakePackage("ETSOMP-launcher.exe", "../outside.txt");
 
-        RunUpdater("\"" + package + "\" \"" + target + "\" launcher");
+        RunUpdater(package, target, "launcher");
         Assert.Empty(Directory.GetFiles(target));
 
-        Process exited = Start("true", "", root);
+        Process exited = Start("true", root);
         exited.WaitForExit();
-        RunUpdater("\"" + package + "\" \"" + target + "\" " + exited.Id);
+        RunUpdater(package, target, exited.Id.ToString());
         Thread.Sleep(1000);
         Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
         Assert.False(File.Exists(Path.Combine(target, "launched.txt")));
@@ -100,9 +100,9 @@ public class UpdaterTests : IDisposable
         Directory.CreateDirectory(Path.Combine(game, "modloader", "other"));
         File.WriteAllText(Path.Combine(temp, "mod.txt"), "mod");
         File.Copy("/bin/sleep", Path.Combine(game, "gta_sa"));
-        Process gta = Start(Path.Combine(game, "gta_sa"), "2", game);
+        Process gta = Start(Path.Combine(game, "gta_sa"), game, "2");
 
-        RunUpdater("--cleanup-mods \"" + game + "\"");
+        RunUpdater("--cleanup-mods", game);
 
         Assert.True(gta.HasExited);
         Assert.False(Directory.Exists(temp));
