@@ -136,6 +136,7 @@ internal static class Updater
 
     private static string Quote(string value)
     {
-        return "\"" + value.Replace("\"", "") + "\"";
+        string text = value.Replace("\"", "");
+        return "\"" + text + new string('\\', text.Length - text.TrimEnd('\\').Length) + "\"";
     }
 }
