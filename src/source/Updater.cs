@@ -109,8 +109,7 @@ internal static class Updater
 
     private static void InstallPackage(string package, string target)
     {
-        string fullTarget = target;
-        string prefix = fullTarget.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string prefix = target.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         ZipArchive archive = ZipFile.OpenRead(package);
         try
         {
