@@ -110,8 +110,7 @@ internal static class Updater
     private static void InstallPackage(string package, string target)
     {
         string prefix = target.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        ZipArchive archive = ZipFile.OpenRead(package);
-        try
+        using (ZipArchive archive = ZipFile.OpenRead(package))
         {
             foreach (ZipArchiveEntry entry in archive.Entries)
             {
@@ -129,7 +128,6 @@ internal static class Updater
                 entry.ExtractToFile(destination, true);
             }
         }
-        finally { if (archive != null) archive.Dispose(); }
         try { File.Delete(package); } catch { }
     }
 
